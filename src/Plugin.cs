@@ -544,4 +544,16 @@ public class RandomBannerTexture : MonoBehaviour
             material.SetTexture("_MainTex", texture);
         }
     }
+
+    // The Renderer.materials copies would otherwise outlive the banner.
+    private void OnDestroy()
+    {
+        foreach (var renderer in GetComponentsInChildren<Renderer>(true))
+        {
+            foreach (var material in renderer.materials)
+            {
+                Destroy(material);
+            }
+        }
+    }
 }

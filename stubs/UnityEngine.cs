@@ -139,7 +139,6 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] pixels) => _pixels = (Color32[])pixels.Clone();
 
-        // There is no GPU to upload to.
         public void Apply()
         {
         }
@@ -241,7 +240,6 @@ namespace UnityEngine
     {
         private static readonly System.Random _random = new System.Random();
 
-        // max is left out.
         public static int Range(int min, int max) => _random.Next(min, max);
     }
 
