@@ -70,7 +70,7 @@ public class MemeBannerPlugin : BaseUnityPlugin
             .ToArray();
         // Setting _next to Length makes NextPath shuffle before its first pick. If no images are
         // found, RandomImage returns before NextPath, so the empty array is never indexed.
-        _next = _images.Length; // forces a shuffle on the first banner
+        _next = _images.Length;
         Logger.LogInfo($"{_images.Length} banner image(s) found in {dir}");
 
         if (Chainloader.PluginInfos.ContainsKey(RISK_OF_OPTIONS_GUID))
@@ -213,7 +213,7 @@ public class MemeBannerPlugin : BaseUnityPlugin
         catch (Exception e) { Log.LogWarning($"could not read {Path.GetFileName(path)}: {e.Message}"); }
         // A null entry counts as a hit in TryGetValue, so a bad file is never decoded again and
         // always gives the stock banner.
-        _cache[path] = image; // failures cache too, so a bad file is decoded once
+        _cache[path] = image;
         return image;
     }
 
@@ -484,14 +484,14 @@ public class RandomBannerTexture : MonoBehaviour
         // touched.
         if (_image == null || _image.Frames.Length == 0)
         {
-            return; // stock banner: leave every material alone
+            return;
         }
 
         foreach (var renderer in GetComponentsInChildren<Renderer>(true))
         {
             // Renderer.materials gives back per-renderer instances, so changing texture and colour
             // here touches only this banner and not the shared prefab material.
-            foreach (var material in renderer.materials) // instantiates this object's copies
+            foreach (var material in renderer.materials)
             {
                 if (material.name.StartsWith(MemeBannerPlugin.FLAG_MATERIAL, StringComparison.Ordinal))
                 {
